@@ -1,0 +1,8 @@
+namespace Deployment_Client.Models
+{
+    public class PipeMessage
+    {
+        public string name { get; set; }
+        public string data { get; set; }
+    }
+}

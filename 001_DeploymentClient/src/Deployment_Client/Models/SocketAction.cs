@@ -1,0 +1,8 @@
+namespace Deployment_Client.Models
+{
+    public class SocketAction
+    {
+        public string eventName { get; set; }
+        public object data { get; set; }
+    }
+}
