@@ -10,13 +10,12 @@ using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Deployment_Client;
-using Deployment_Client.Extensions;
 using Deployment_Client.Fluent;
 using Deployment_Client.Models;
 using Newtonsoft.Json;
 using System.IO;
 
-namespace Components
+namespace Deployment_Client.Components
 {
     internal class LocalSocket
     {

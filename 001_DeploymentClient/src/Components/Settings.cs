@@ -12,7 +12,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 
-namespace Components
+namespace Deployment_Client.Components
 {
     public class Settings
     {

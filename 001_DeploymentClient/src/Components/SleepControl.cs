@@ -1,4 +1,4 @@
-namespace Components
+namespace Deployment_Client.Components
 {
     using System;
     using System.Runtime.InteropServices;

@@ -10,7 +10,7 @@ using System.Management;
 using System.Net.NetworkInformation;
 using DriveType = System.IO.DriveType;
 
-namespace Components
+namespace Deployment_Client.Components
 {
     class SystemInfo
     {

@@ -6,7 +6,7 @@ using System.Net;
 using System.Reflection;
 using System.Threading.Tasks;
 
-namespace Components
+namespace Deployment_Client.Components
 
 {
     class Updater
@@ -110,7 +110,7 @@ namespace Components
                 Log.Write(variable3);
                 var variable4 = "";
                 Log.Write("Starting " + _updateHelperFile + "... " + variable4);
-                Process.Start(_updateHelperFile, variable1 + " " + variable2 + " " + variable4 + " " + variable3);
+                System.Diagnostics.Process.Start(_updateHelperFile, variable1 + " " + variable2 + " " + variable4 + " " + variable3);
             }
             catch (Exception ex)
             {
@@ -132,7 +132,7 @@ namespace Components
                 var variable1 = "service=" + Path.GetFileNameWithoutExtension(_localFile).ToLower();
                 var variable4 = "onlyrestart=true";
                 Log.Write("Starting: " + _updateHelperFile + " " + variable4 + " " + variable1);
-                Process.Start(_updateHelperFile, variable4 + " " + variable1);
+                System.Diagnostics.Process.Start(_updateHelperFile, variable4 + " " + variable1);
             }
             catch (Exception ex)
             {

@@ -4,7 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 
 
-namespace Components
+namespace Deployment_Client.Components
 {
     public static class WOL
     {

@@ -1376,7 +1376,7 @@ namespace Deployment_Client
 
                         if (!String.IsNullOrEmpty(package_id) && !String.IsNullOrEmpty(package_version) && !chocoLine.Split(' ').First().Contains(" ") && !chocoLine.Split(' ').Last().Contains(" ") && !chocoLine.Split(' ').First().Contains(":"))
                         {
-                            DirectoryInfo packageDir = RemotePackageService.GetPackageNupkgDir(package_id, package_version);
+                            string packageDir = RemotePackageService.GetPackageNupkgDir(package_id, package_version);
                             string packageHash = RemotePackageService.GetFileHash(packageDir);
 
                             if (String.IsNullOrEmpty(packageHash))
@@ -1765,7 +1765,7 @@ namespace Deployment_Client
 
                     string encodedSearchTerm = WebUtility.UrlEncode(searchTerm);
 
-                    NugetPackage[] packagesRemote = RemotePackageService.GetRemoteNugetPackage(requestUrl + String.Format("Search()?searchTerm='{0}'&targetFramework=''&includePrerelease=false&$skip={1}&$top={2}&semVerLevel=2.0.0&$filter=IsLatestVersion", encodedSearchTerm, skip, top), _settings.proxy);
+                    List<NugetPackage> packagesRemote = RemotePackageService.GetRemoteNugetPackage(requestUrl + String.Format("Search()?searchTerm='{0}'&targetFramework=''&includePrerelease=false&$skip={1}&$top={2}&semVerLevel=2.0.0&$filter=IsLatestVersion", encodedSearchTerm, skip, top), _settings.proxy);
 
                     if (packagesRemote == null)
                         continue;

@@ -4,7 +4,6 @@ using System.IO.Pipes;
 using System.Net.NetworkInformation;
 using System.Threading.Tasks;
 using Deployment_Client.Models;
-using Deployment_Client.Properties;
 using Newtonsoft.Json;
 using PipeMessage = Deployment_Client.Models.PipeMessage;
 

@@ -9,7 +9,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using static Deployment_Client.Components;
+using Deployment_Client.Components;
 
 namespace Deployment_Client
 {

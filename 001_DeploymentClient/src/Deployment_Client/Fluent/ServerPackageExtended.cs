@@ -1,4 +1,4 @@
-using Deployment_Client.Components.StringHelper;
+using static Deployment_Client.Components.StringHelper;
 using Deployment_Client.Helpers;
 using Deployment_Client.Models;
 using System;
