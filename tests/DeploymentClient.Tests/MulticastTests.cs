@@ -49,7 +49,10 @@ namespace DeploymentClient.Tests
                 CreatePeer("other", "127.0.0.4").multicastClient.SendIp();
                 announcer.multicastClient.SendIp();
 
-                Assert.Equal(new[] { "127.0.0.2" }, (await WaitForOnline(receiver)).Select(x => x.Ip));
+                await WaitForOnline(receiver);
+                // The foreign datagram came first: had it been tested, its answer would be in by now too.
+                await Task.Delay(1000);
+                Assert.Equal(new[] { "127.0.0.2" }, Online(receiver).Select(x => x.Ip));
             }
             finally
             {
