@@ -318,10 +318,11 @@ function samePackage(a, b) {
   return a.package.name.toLowerCase() === b.package.name.toLowerCase() && a.version.packageHash === b.version.packageHash;
 }
 
-// Keeps a client's packageChange report as the package's state on the server.
+// Keeps a client's packageChange report as the package's state on the server, without the
+// client's own "temp" (null in a report; sent back null it would replace the client's Temp).
 function keepPackageState(computerUID, packages) {
   for (const reported of packages || []) {
-    const { computerUID: uid = computerUID, ...pkg } = reported;
+    const { computerUID: uid = computerUID, temp, ...pkg } = reported;
     const computer = computerState(uid);
     const list = [computer.packages, computer.groupPackages].find(l => l.some(p => samePackage(p, pkg)))
       || (pkg.command && pkg.command.locked ? computer.groupPackages : computer.packages);
