@@ -1,0 +1,131 @@
+using Deployment_Client.Models;
+using System;
+using System.Diagnostics;
+using System.Security.Principal;
+
+namespace Deployment_Client.Components
+{
+    internal static class Process
+    {
+        /// <summary>
+        /// Execute command with cmd.exe
+        /// </summary>
+        /// <param name="command"></param>
+        /// <returns>True if succeeded</returns>
+        internal static bool CmdCommand(string command)
+        {
+            return StartProcess("cmd.exe", "/c " + command);
+        }
+
+        /// <summary>
+        /// Start a process and wait for it to exit
+        /// </summary>
+        /// <param name="application"></param>
+        /// <param name="command"></param>
+        /// <param name="workingDir"></param>
+        /// <returns>true if succeeded</returns>
+        internal static bool StartProcess(string application, string command, string workingDir = null)
+        {
+            try
+            {
+                // Start the process with the info we specified.
+                ProcessStartInfo procStartInfo = new ProcessStartInfo(application, command);
+
+                procStartInfo.CreateNoWindow = true;
+                procStartInfo.UseShellExecute = false;
+
+                if (workingDir != null)
+                {
+                    procStartInfo.WorkingDirectory = workingDir;
+                }
+
+                // Start process
+                using (var process = System.Diagnostics.Process.Start(procStartInfo))
+                {
+                    process.WaitForExit();
+
+                    // succeeded
+                    if (process.ExitCode == 0)
+                    {
+                        return true;
+                    }
+                }
+
+                Log.Write("Command failed:", application, command);
+            }
+            catch (Exception ex)
+            {
+                Log.Write(ex.ToString());
+            }
+
+            return false;
+        }
+
+        /// <summary>
+        /// Start a process with command, provide feedback
+        /// </summary>
+        /// <param name="application"></param>
+        /// <param name="command"></param>
+        /// <param name="onLog">Called for each output line</param>
+        /// <param name="workingDir"></param>
+        /// <returns>ExeInfo</returns>
+        internal static ExeInfo StartProcessWithFeedback(string application, string command, Action<string> onLog, string workingDir = null)
+        {
+            ExeInfo exeInfo = new ExeInfo();
+            exeInfo.user = WindowsIdentity.GetCurrent().Name;
+
+            try
+            {
+                // Start the process with the info we specified.
+                ProcessStartInfo procStartInfo = new ProcessStartInfo(application, command);
+
+                procStartInfo.CreateNoWindow = true;
+                procStartInfo.UseShellExecute = false;
+                procStartInfo.RedirectStandardOutput = true;
+                procStartInfo.RedirectStandardError = true;
+
+                if (workingDir != null)
+                {
+                    procStartInfo.WorkingDirectory = workingDir;
+                }
+
+                using (var process = System.Diagnostics.Process.Start(procStartInfo))
+                {
+                    process.ErrorDataReceived += (object sender, DataReceivedEventArgs args) =>
+                    {
+                        if (args.Data != null)
+                        {
+                            exeInfo.errorOutput.Add(args.Data);
+                        }
+                    };
+
+                    process.OutputDataReceived += (object sender, DataReceivedEventArgs args) =>
+                    {
+                        if (args.Data != null)
+                        {
+                            exeInfo.infoOutput.Add(args.Data);
+                            onLog(args.Data);
+                        }
+                    };
+
+                    process.BeginErrorReadLine();
+                    process.BeginOutputReadLine();
+                    process.WaitForExit();
+
+                    exeInfo.exitCode = process.ExitCode;
+                }
+
+                if (exeInfo.exitCode == 0)
+                {
+                    exeInfo.successful = true;
+                }
+            }
+            catch (Exception ex)
+            {
+                Log.Write("StartProcessWithFeedback:", application, ex.Message);
+            }
+
+            return exeInfo;
+        }
+    }
+}
