@@ -13,9 +13,10 @@ namespace Deployment_Client.Components
         /// <param name="onStream"></param>
         internal void PSStream(string command, Action<string, string, string> onStream)
         {
-            // Encoded as Base64 of UTF-16LE, so no quoting can break the command
+            // Encoded as Base64 of UTF-16LE, so no quoting can break the command.
+            // -OutputFormat Text, as with -EncodedCommand errors are otherwise written as CLIXML
             string encodedCommand = Convert.ToBase64String(Encoding.Unicode.GetBytes(command));
-            string args = "-NoProfile -NonInteractive -ExecutionPolicy Bypass -EncodedCommand " + encodedCommand;
+            string args = "-NoProfile -NonInteractive -ExecutionPolicy Bypass -OutputFormat Text -EncodedCommand " + encodedCommand;
 
             var exeInfo = Process.StartProcessWithFeedback("powershell.exe", args, (line) => { onStream(null, "output", line); });
 

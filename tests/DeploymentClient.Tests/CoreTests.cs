@@ -1,0 +1,55 @@
+using Deployment_Client.Components;
+using Microsoft.Win32;
+using System;
+using System.IO;
+using Xunit;
+
+namespace DeploymentClient.Tests
+{
+    public class CoreTests
+    {
+        [Fact]
+        public void LogWritesValuesAsOneLineAndRestartsPastTheSize()
+        {
+            File.WriteAllText(Path.Combine(Settings.GetProgramFolderPath(), "dplog.txt"), new string('x', 1548576));
+
+            Log.Write("Write:", 2, false, new Exception("boom"));
+
+            string[] lines = Log.GetLogText().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            Assert.Single(lines);
+            Assert.EndsWith(" Write: 2 False System.Exception: boom", lines[0]);
+        }
+
+        // Bytes 52 to 66 hold 31 + 24^24 (24^24 = 3^24 * 2^72, 3^24 = 0x41C21CB8E1 from byte 52 + 9):
+        // base 24 digits 1, twenty-two 0s, 1, 7 = "C", "B"..., "C", "J". In the newer format (bit 3 of byte 66)
+        // the first digit, 1, is dropped and places "N" at index 1.
+        [Theory]
+        [InlineData(0x00, "CBBBB-BBBBB-BBBBB-BBBBB-BBBCJ")]
+        [InlineData(0x08, "BNBBB-BBBBB-BBBBB-BBBBB-BBBCJ")]
+        public void KeyDecoderDecodesDigitalProductId(byte byte66, string expected)
+        {
+            byte[] id = new byte[164];
+            id[52] = 31;
+            new byte[] { 0xE1, 0xB8, 0x1C, 0xC2, 0x41 }.CopyTo(id, 61);
+            id[66] = byte66;
+
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion"))
+            {
+                object before = key.GetValue("DigitalProductId");
+                try
+                {
+                    key.DeleteValue("DigitalProductId", false);
+                    Assert.Equal("", KeyDecoder.GetWindowsProductKeyFromRegistry());
+
+                    key.SetValue("DigitalProductId", id, RegistryValueKind.Binary);
+                    Assert.Equal(expected, KeyDecoder.GetWindowsProductKeyFromRegistry());
+                }
+                finally
+                {
+                    if (before != null) key.SetValue("DigitalProductId", before, RegistryValueKind.Binary);
+                    else key.DeleteValue("DigitalProductId", false);
+                }
+            }
+        }
+    }
+}
