@@ -21,11 +21,11 @@ namespace DeploymentClient.Tests
         }
 
         // Bytes 52 to 66 hold 31 + 24^24 (24^24 = 3^24 * 2^72, 3^24 = 0x41C21CB8E1 from byte 52 + 9):
-        // base 24 digits 1, twenty-two 0s, 1, 7 = "C", "B"..., "C", "J". In the newer format (bit 3 of byte 66)
+        // base 24 digits 1, twenty-two 0s, 1, 7 = "C", "B"..., "C", "K" (digits "BCDFGHJKMPQRTVWXY2346789"). In the newer format (bit 3 of byte 66)
         // the first digit, 1, is dropped and places "N" at index 1.
         [Theory]
-        [InlineData(0x00, "CBBBB-BBBBB-BBBBB-BBBBB-BBBCJ")]
-        [InlineData(0x08, "BNBBB-BBBBB-BBBBB-BBBBB-BBBCJ")]
+        [InlineData(0x00, "CBBBB-BBBBB-BBBBB-BBBBB-BBBCK")]
+        [InlineData(0x08, "BNBBB-BBBBB-BBBBB-BBBBB-BBBCK")]
         public void KeyDecoderDecodesDigitalProductId(byte byte66, string expected)
         {
             byte[] id = new byte[164];

@@ -1,6 +1,5 @@
 using Deployment_Client.Components;
 using System.Collections.Generic;
-using System.Linq;
 using Xunit;
 
 namespace DeploymentClient.Tests
@@ -28,9 +27,7 @@ namespace DeploymentClient.Tests
         {
             var calls = Run("Write-Output one; Write-Error boom");
 
-            Assert.Equal("|output|one", calls.First());
-            Assert.Contains(calls, c => c.StartsWith("|error|") && c.Contains("boom"));
-            Assert.Equal("failed||", calls.Last());
+            Assert.Equal(new[] { "|output|one", "|error|Write-Error: boom", "failed||" }, calls);
         }
     }
 }
