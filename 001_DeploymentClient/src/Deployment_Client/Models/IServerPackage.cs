@@ -1,16 +1,16 @@
 namespace Deployment_Client.Models
 {
     /// <summary>
-    /// The parts that ServerPackage and ServerPackageExtended both carry
+    /// The parts that ServerPackage and ServerPackageExtended both carry, as callers read them
     /// </summary>
     public interface IServerPackage
     {
-        string ComputerUID { get; set; }
-        Schedule Schedule { get; set; }
-        Package Package { get; set; }
-        Source Source { get; set; }
-        Version Version { get; set; }
-        Command Command { get; set; }
-        Temp Temp { get; set; }
+        string ComputerUID { get; }
+        Schedule Schedule { get; }
+        Package Package { get; }
+        Source Source { get; }
+        Version Version { get; }
+        Command Command { get; }
+        Temp Temp { get; }
     }
 }
