@@ -1,4 +1,5 @@
 using Deployment_Client.Models;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
@@ -59,6 +60,30 @@ namespace Deployment_Client.Components
                 return string.Join(".", match.Value.Split('.').Take(parts));
             }
             return text;
+        }
+
+        /// <summary>
+        /// A copy of the source whose Url carries this computer's time-salted auth key; an external source keeps its own Url.
+        /// </summary>
+        internal static Source GetAuthenticatedSource(Source source, Settings settings, Security security)
+        {
+            Source authenticated = JsonConvert.DeserializeObject<Source>(JsonConvert.SerializeObject(source));
+            if (authenticated.External == true)
+            {
+                if (!authenticated.Url.EndsWith("/"))
+                    authenticated.Url += "/";
+                return authenticated;
+            }
+            authenticated.Url = (authenticated.Version == 2 ? settings.FeedBaseURLV2 : settings.FeedBaseURL) + authenticated.Uid + "/" + settings.ComputerUID + "/" + security.SaltSecretWithTime(security.AuthKey, Settings.repoAuthKeyChangeInSeconds) + "/";
+            return authenticated;
+        }
+
+        /// <summary>
+        /// The local network source url with the domain's time-salted key, which the LocalNugetServer of a peer checks.
+        /// </summary>
+        internal static string CheckAndAuthLocalSource(string url, Settings settings, Security security)
+        {
+            return url.TrimEnd('/') + "/" + security.SaltSecretWithTime(security.DomainKey, Settings.localRepoAuthKeyChangeInSeconds) + "/";
         }
 
         internal static class VersionFunctions
