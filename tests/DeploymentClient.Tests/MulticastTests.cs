@@ -61,7 +61,7 @@ namespace DeploymentClient.Tests
         }
 
         [Fact]
-        public async Task MulticastServer_receives_again_after_Stop_and_Start()
+        public async Task MulticastServer_receives_again_after_Stop_and_Start_and_tests_the_sender_of_an_empty_address()
         {
             LocalSocket receiver = CreatePeer("domain", "127.0.0.3");
             receiver.multicastServer.Start();
@@ -69,9 +69,9 @@ namespace DeploymentClient.Tests
             receiver.multicastServer.Start();
             try
             {
-                announcer.multicastClient.SendIp();
+                CreatePeer("domain", "").multicastClient.SendIp();
 
-                Assert.Contains("127.0.0.2", (await WaitForOnline(receiver)).Select(x => x.Ip));
+                Assert.Equal(new[] { "127.0.0.1" }, (await WaitForOnline(receiver)).Select(x => x.Ip));
             }
             finally
             {
