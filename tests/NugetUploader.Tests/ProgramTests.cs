@@ -8,8 +8,19 @@ using Xunit;
 
 namespace NugetUploader
 {
-    public class ProgramTests
+    public class ProgramTests : IDisposable
     {
+        readonly string package = Path.GetTempFileName();
+
+        public ProgramTests()
+        {
+            var bytes = new byte[200000];
+            new Random(1).NextBytes(bytes);
+            File.WriteAllBytes(package, bytes);
+        }
+
+        public void Dispose() => File.Delete(package);
+
         static string FreeUrl()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
@@ -45,25 +56,16 @@ namespace NugetUploader
             return p.ExitCode;
         }
 
-        static string Package()
-        {
-            string file = Path.GetTempFileName();
-            var bytes = new byte[200000];
-            new Random(1).NextBytes(bytes);
-            File.WriteAllBytes(file, bytes);
-            return file;
-        }
-
         [Fact]
         public void PutsTheFileAndExitsWithTheStatus()
         {
-            string file = Package(), url = FreeUrl();
+            string url = FreeUrl();
             using (var feed = Feed(url))
             {
                 var request = Answer(feed, 201);
-                Assert.Equal(201, Run(file + " " + url));
+                Assert.Equal(201, Run(package + " " + url));
                 Assert.Equal("PUT", request.Result.Method);
-                Assert.Equal(File.ReadAllBytes(file), request.Result.Body);
+                Assert.Equal(File.ReadAllBytes(package), request.Result.Body);
             }
         }
 
@@ -76,7 +78,7 @@ namespace NugetUploader
             using (var feed = Feed(url))
             {
                 var request = Answer(feed, 201);
-                Assert.Equal(0, Run((fileExists ? Package() : "missing.nupkg") + (withUrl ? " " + url : "")));
+                Assert.Equal(0, Run((fileExists ? package : "missing.nupkg") + (withUrl ? " " + url : "")));
                 Assert.False(request.IsCompleted);
             }
         }
@@ -90,14 +92,14 @@ namespace NugetUploader
             using (var feed = Feed(url))
             {
                 Answer(feed, status);
-                Assert.Equal(status, Program.UploadFile(new FileInfo(Package()), url));
+                Assert.Equal(status, Program.UploadFile(new FileInfo(package), url));
             }
         }
 
         [Fact]
         public void WithoutAResponseTheStatusIs500()
         {
-            Assert.Equal(500, Program.UploadFile(new FileInfo(Package()), FreeUrl()));
+            Assert.Equal(500, Program.UploadFile(new FileInfo(package), FreeUrl()));
         }
     }
 }
