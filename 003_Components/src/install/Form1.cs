@@ -42,6 +42,7 @@ namespace install
             WriteLog(exe.successful ? "Service was installed." : "Service installation failed. Exit code: " + exe.exitCode);
 
             WriteLog("Starting service...");
+            // CmdCommand runs in the folder of the path it is given.
             WriteLog(process.CmdCommand("net", "start DeploymentClient", Path.Combine(folder, "DeploymentClient.exe"), true) ? "Service was started." : "Starting service failed.");
         }
 
