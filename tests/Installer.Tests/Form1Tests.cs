@@ -31,8 +31,9 @@ namespace install
             Assert.True(thread.Join(TimeSpan.FromMinutes(2)));
             Assert.Null(error);
 
-            // Chocolatey's installer and the service start run through cmd.exe, which this platform lacks.
-            Assert.Matches("^Installing Chocolatey...\r?\nChocolatey installation failed.\r?\nInstalling service...\r?\n(.+\r?\n)+Service was installed.\r?\nStarting service...\r?\nStarting service failed.\r?\n$", log);
+            // Chocolatey's installer and the service start run through cmd.exe, which this platform lacks;
+            // Mono's installutil runs the service's installer and reports its steps.
+            Assert.Matches("^Installing Chocolatey...\r?\nChocolatey installation failed.\r?\nInstalling service...\r?\n(.+\r?\n)*M: OnCommitted\r?\nService was installed.\r?\nStarting service...\r?\nStarting service failed.\r?\n$", log);
         }
     }
 }
