@@ -1,0 +1,105 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace NugetUploader
+{
+    public class ProgramTests : IDisposable
+    {
+        readonly string package = Path.GetTempFileName();
+
+        public ProgramTests()
+        {
+            var bytes = new byte[200000];
+            new Random(1).NextBytes(bytes);
+            File.WriteAllBytes(package, bytes);
+        }
+
+        public void Dispose() => File.Delete(package);
+
+        static string FreeUrl()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return "http://127.0.0.1:" + port + "/feed/";
+        }
+
+        // A feed that records the first request and answers it with the given status.
+        static async Task<(string Method, byte[] Body)> Answer(HttpListener feed, int status)
+        {
+            var context = await feed.GetContextAsync();
+            var body = new MemoryStream();
+            context.Request.InputStream.CopyTo(body);
+            context.Response.StatusCode = status;
+            context.Response.Close();
+            return (context.Request.HttpMethod, body.ToArray());
+        }
+
+        static HttpListener Feed(string url)
+        {
+            var feed = new HttpListener();
+            feed.Prefixes.Add(url);
+            feed.Start();
+            return feed;
+        }
+
+        static int Run(string args)
+        {
+            var p = Process.Start(new ProcessStartInfo(typeof(Program).Assembly.Location, args) { UseShellExecute = false });
+            p.WaitForExit();
+            return p.ExitCode;
+        }
+
+        [Fact]
+        public void PutsTheFileAndExitsWithTheStatus()
+        {
+            string url = FreeUrl();
+            using (var feed = Feed(url))
+            {
+                var request = Answer(feed, 201);
+                Assert.Equal(201, Run(package + " " + url));
+                Assert.Equal("PUT", request.Result.Method);
+                Assert.Equal(File.ReadAllBytes(package), request.Result.Body);
+            }
+        }
+
+        [Theory]
+        [InlineData(false, true)]
+        [InlineData(true, false)]
+        public void WithoutAFileOrAUrlNothingIsSentAndTheExitCodeIs0(bool fileExists, bool withUrl)
+        {
+            string url = FreeUrl();
+            using (var feed = Feed(url))
+            {
+                var request = Answer(feed, 201);
+                Assert.Equal(0, Run((fileExists ? package : "missing.nupkg") + (withUrl ? " " + url : "")));
+                Assert.False(request.IsCompleted);
+            }
+        }
+
+        [Theory]
+        [InlineData(202)]
+        [InlineData(403)]
+        public void AnyOtherStatusIsReturned(int status)
+        {
+            string url = FreeUrl();
+            using (var feed = Feed(url))
+            {
+                Answer(feed, status);
+                Assert.Equal(status, Program.UploadFile(new FileInfo(package), url));
+            }
+        }
+
+        [Fact]
+        public void WithoutAResponseTheStatusIs500()
+        {
+            Assert.Equal(500, Program.UploadFile(new FileInfo(package), FreeUrl()));
+        }
+    }
+}
