@@ -1,6 +1,7 @@
 using Deployment_Client.Models;
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Security.Principal;
 
 namespace Deployment_Client.Components
@@ -36,7 +37,8 @@ namespace Deployment_Client.Components
 
                 if (workingDir != null)
                 {
-                    procStartInfo.WorkingDirectory = workingDir;
+                    // Callers join paths with backslashes, which Process.Start does not map off Windows.
+                    procStartInfo.WorkingDirectory = workingDir.Replace('\\', Path.DirectorySeparatorChar);
                 }
 
                 // Start process
@@ -86,7 +88,7 @@ namespace Deployment_Client.Components
 
                 if (workingDir != null)
                 {
-                    procStartInfo.WorkingDirectory = workingDir;
+                    procStartInfo.WorkingDirectory = workingDir.Replace('\\', Path.DirectorySeparatorChar);
                 }
 
                 using (var process = System.Diagnostics.Process.Start(procStartInfo))
