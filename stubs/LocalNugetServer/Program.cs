@@ -3,7 +3,7 @@
 // %programdata%\chocolatey\lib (as the choco stand-in lays them out) to peers on port 44445
 // (Settings.internalNugetServerPort), under the path StringHelper.CheckAndAuthLocalSource builds:
 // http://<ip>:44445/<SaltSecretWithTime(domainKey, 3600)>/, checked against the domainKey in the
-// authKey file next to this program (current and previous hour accepted). Under that path:
+// authKey file of the folder it runs in, the program folder (current and previous hour accepted). Under that path:
 //   Packages(Id='x',Version='y')   JSON {"d": {...}} as Choco.GetLocalChocoPackage reads it,
 //                                  PackageHash = Base64 SHA-512 of the .nupkg
 //   package/x/y                    the .nupkg bytes
@@ -24,7 +24,8 @@ namespace LocalNugetServer
     class Program
     {
         static readonly string LibDir = Path.Combine(Environment.ExpandEnvironmentVariables("%programdata%"), "chocolatey", "lib");
-        static readonly string AuthKeyFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "authKey");
+        // The service starts this program in its program folder, where the authKey file lies.
+        static readonly string AuthKeyFile = Path.Combine(Environment.CurrentDirectory, "authKey");
 
         static void Main(string[] args)
         {
