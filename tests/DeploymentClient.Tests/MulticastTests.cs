@@ -14,7 +14,8 @@ namespace DeploymentClient.Tests
     /// </summary>
     public class MulticastTests
     {
-        private static readonly Settings settings = new Settings(true);
+        // Ports of their own, apart from those of the service that ServiceTests starts in this process.
+        private static readonly Settings settings = new Settings(true) { internalSocketPort = 45444, multicastPort = 45446 };
         // The announcing peer: its listener answers the connection test of the same domain.
         private static readonly LocalSocket announcer = CreatePeer("domain", "127.0.0.2", true);
 
