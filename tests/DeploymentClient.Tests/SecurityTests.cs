@@ -24,7 +24,7 @@ namespace DeploymentClient.Tests
         }
 
         /// <summary>Answers each request with what answer returns; null answers 401.</summary>
-        private static HttpListener Serve(Func<HttpListenerRequest, string, string> answer, out string baseUrl)
+        internal static HttpListener Serve(Func<HttpListenerRequest, string, string> answer, out string baseUrl)
         {
             TcpListener free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
