@@ -18,6 +18,22 @@ namespace Deployment_Client.Components
             return StartProcess("cmd.exe", "/c " + command);
         }
 
+        private static ProcessStartInfo CreateStartInfo(string application, string command, string workingDir)
+        {
+            ProcessStartInfo procStartInfo = new ProcessStartInfo(application, command);
+
+            procStartInfo.CreateNoWindow = true;
+            procStartInfo.UseShellExecute = false;
+
+            if (workingDir != null)
+            {
+                // Callers join paths with backslashes, which Process.Start does not map off Windows.
+                procStartInfo.WorkingDirectory = workingDir.Replace('\\', Path.DirectorySeparatorChar);
+            }
+
+            return procStartInfo;
+        }
+
         /// <summary>
         /// Start a process and wait for it to exit
         /// </summary>
@@ -29,20 +45,8 @@ namespace Deployment_Client.Components
         {
             try
             {
-                // Start the process with the info we specified.
-                ProcessStartInfo procStartInfo = new ProcessStartInfo(application, command);
-
-                procStartInfo.CreateNoWindow = true;
-                procStartInfo.UseShellExecute = false;
-
-                if (workingDir != null)
-                {
-                    // Callers join paths with backslashes, which Process.Start does not map off Windows.
-                    procStartInfo.WorkingDirectory = workingDir.Replace('\\', Path.DirectorySeparatorChar);
-                }
-
                 // Start process
-                using (var process = System.Diagnostics.Process.Start(procStartInfo))
+                using (var process = System.Diagnostics.Process.Start(CreateStartInfo(application, command, workingDir)))
                 {
                     process.WaitForExit();
 
@@ -78,18 +82,9 @@ namespace Deployment_Client.Components
 
             try
             {
-                // Start the process with the info we specified.
-                ProcessStartInfo procStartInfo = new ProcessStartInfo(application, command);
-
-                procStartInfo.CreateNoWindow = true;
-                procStartInfo.UseShellExecute = false;
+                ProcessStartInfo procStartInfo = CreateStartInfo(application, command, workingDir);
                 procStartInfo.RedirectStandardOutput = true;
                 procStartInfo.RedirectStandardError = true;
-
-                if (workingDir != null)
-                {
-                    procStartInfo.WorkingDirectory = workingDir.Replace('\\', Path.DirectorySeparatorChar);
-                }
 
                 using (var process = System.Diagnostics.Process.Start(procStartInfo))
                 {
