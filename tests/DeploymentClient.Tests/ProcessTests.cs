@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using Deployment_Client.Components;
 using Xunit;
 using Process = Deployment_Client.Components.Process;
 
@@ -31,6 +32,20 @@ namespace DeploymentClient.Tests
             Assert.Equal(exitCode, info.exitCode);
             Assert.Equal(exitCode == 0, info.successful);
             File.Delete(flag);
+        }
+
+        // A failed or unstartable command is logged without its arguments, which may hold a password.
+        [Fact]
+        public void StartProcessLogsNoArgumentsOfAFailedCommand()
+        {
+            Assert.False(Process.StartProcess("sh", "-c \"exit 3\" secret-one"));
+            Assert.False(Process.StartProcess("no-such-program", "secret-two"));
+            Assert.False(Process.StartProcessWithFeedback("no-such-program", "secret-three", line => { }).successful);
+
+            string log = Log.GetLogText();
+            Assert.Contains("Command failed: sh exit code 3", log);
+            Assert.Contains("Command failed: no-such-program Win32Exception", log);
+            Assert.DoesNotContain("secret", log);
         }
     }
 }

@@ -55,13 +55,15 @@ namespace Deployment_Client.Components
                     {
                         return true;
                     }
-                }
 
-                Log.Write("Command failed:", application, command);
+                    // The arguments may hold a password, so they are not logged.
+                    Log.Write("Command failed:", application, "exit code", process.ExitCode);
+                }
             }
             catch (Exception ex)
             {
-                Log.Write(ex.ToString());
+                // The exception's message may quote the command line.
+                Log.Write("Command failed:", application, ex.GetType().Name);
             }
 
             return false;
@@ -119,7 +121,7 @@ namespace Deployment_Client.Components
             }
             catch (Exception ex)
             {
-                Log.Write("StartProcessWithFeedback:", application, ex.Message);
+                Log.Write("StartProcessWithFeedback:", application, ex.GetType().Name);
             }
 
             return exeInfo;

@@ -32,7 +32,6 @@ namespace install
 
             // The service lies beside install.exe; InstallUtil runs in that folder and is given the
             // plain file name (Mono's installutil reads an argument starting with "/" as a switch).
-            // The lower-case name is the file's name under Mono and matches on Windows as well.
             string folder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             string installUtil = Path.Combine(RuntimeEnvironment.GetRuntimeDirectory(), "installutil.exe");
             WriteLog("Installing service...");
