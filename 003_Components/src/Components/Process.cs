@@ -26,13 +26,13 @@ namespace Components
             {
                 // cmd /c runs the joined line and then exits. app and command are joined with a
                 // single space and no quoting.
-                var p = System.Diagnostics.Process.Start(new ProcessStartInfo()
+                using var p = System.Diagnostics.Process.Start(new ProcessStartInfo()
                 {
                     FileName = "cmd.exe",
                     Arguments = "/c " + app + " " + command,
                     CreateNoWindow = true,
                     UseShellExecute = true,
-                    WorkingDirectory = Path.GetDirectoryName(workingDir)
+                    WorkingDirectory = workingDir
 
                 });
                 if (wait)
@@ -41,8 +41,8 @@ namespace Components
                 }
 
 
-                
-                if (p.ExitCode == 0)
+                // Without waiting the command may still be running, so its start counts as success.
+                if (!wait || p.ExitCode == 0)
                 {
                     if(!p.HasExited)
                     {
@@ -74,7 +74,7 @@ namespace Components
             try
 
             {
-                var p = System.Diagnostics.Process.Start(new ProcessStartInfo(application)
+                using var p = System.Diagnostics.Process.Start(new ProcessStartInfo(application)
                 {
                     
                     Arguments = command,
@@ -188,7 +188,7 @@ namespace Components
                 };
 
                 
-                System.Diagnostics.Process p = System.Diagnostics.Process.Start(startinfo);
+                using System.Diagnostics.Process p = System.Diagnostics.Process.Start(startinfo);
                 p.WaitForExit();
                 // The exit code reported is the one cmd.exe returns for the whole chained line.
                 if (p.ExitCode == 0)

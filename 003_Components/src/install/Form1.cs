@@ -41,8 +41,8 @@ namespace install
             WriteLog(exe.successful ? "Service was installed." : "Service installation failed. Exit code: " + exe.exitCode);
 
             WriteLog("Starting service...");
-            // CmdCommand runs in the folder of the path it is given.
-            WriteLog(process.CmdCommand("net", "start DeploymentClient", Path.Combine(folder, "DeploymentClient.exe"), true) ? "Service was started." : "Starting service failed.");
+            // CmdCommand runs in the folder it is given.
+            WriteLog(process.CmdCommand("net", "start DeploymentClient", folder, true) ? "Service was started." : "Starting service failed.");
         }
 
         void WriteLog(string text)
