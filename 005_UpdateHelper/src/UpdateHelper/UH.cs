@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.ServiceProcess;
 using System.IO;
+using System.Text.RegularExpressions;
 using Components;
 using UpdaterHelper;
 
@@ -74,7 +75,7 @@ namespace UpdateHelper
                             log.WriteToLog("Starting updated service...");
                             // A failed start falls through to Exit(1) below, even though the copy
                             // succeeded.
-                            if (StartService(currentService)) Exit(0);
+                            if (StartService(currentService, serviceArgs)) Exit(0);
                         }
                         else Exit(0);
                     }
@@ -170,7 +171,7 @@ namespace UpdateHelper
             return true;
         }
 
-        bool StartService(ServiceController currentService)
+        bool StartService(ServiceController currentService, string serviceArgs = "")
         {
             try
             {
@@ -179,7 +180,8 @@ namespace UpdateHelper
                 log.WriteToLog("Service status: " + currentService.Status.ToString());
                 log.WriteToLog("Starting " + currentService.DisplayName + "...");
                 
-                currentService.Start();
+                // The arguments are split at spaces outside double quotes, and the quotes dropped.
+                currentService.Start(Regex.Matches(serviceArgs, "\"[^\"]*\"|\\S+").Cast<Match>().Select(m => m.Value.Trim('"')).ToArray());
                 // Throws if the service is not running within 60 seconds, so the start counts as
                 // failed.
                 currentService.WaitForStatus(ServiceControllerStatus.Running, timeOut);
