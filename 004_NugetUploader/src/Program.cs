@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Security;
+using System.Text;
 
 namespace NugetUploader
 {
@@ -33,7 +34,8 @@ namespace NugetUploader
                 {
                     return ssl == SslPolicyErrors.None;
                 };
-                request.ContentType = "multipart/form-data";
+                string boundary = Guid.NewGuid().ToString("N");
+                request.ContentType = "multipart/form-data; boundary=" + boundary;
                 request.Method = "PUT";
                 request.PreAuthenticate = true;
                 request.Timeout = 999999999;
@@ -48,6 +50,9 @@ namespace NugetUploader
                 Console.WriteLine("Uploading file...");
                 using (Stream stream = request.GetRequestStream())
                 {
+                    // The file is the form's one part, between its headers and the closing boundary.
+                    byte[] header = Encoding.UTF8.GetBytes("--" + boundary + "\r\nContent-Disposition: form-data; name=\"package\"; filename=\"" + file.Name + "\"\r\nContent-Type: application/octet-stream\r\n\r\n");
+                    stream.Write(header, 0, header.Length);
                     using (var sFile = new FileStream(file.FullName, FileMode.Open, FileAccess.Read))
                     {
                         var buffer = new byte[1024 * 80];
@@ -57,8 +62,10 @@ namespace NugetUploader
                             stream.Write(buffer, 0, read);
                         }
                     }
+                    byte[] trailer = Encoding.UTF8.GetBytes("\r\n--" + boundary + "--\r\n");
+                    stream.Write(trailer, 0, trailer.Length);
                 }
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+                using HttpWebResponse response = (HttpWebResponse)request.GetResponse();
                 if (response.StatusCode == HttpStatusCode.Created)
                 {
                     Console.WriteLine("Adding package was successfull.");
@@ -75,7 +82,7 @@ namespace NugetUploader
             catch (WebException ex)
             {
                 Console.WriteLine(ex.Message);
-                var response = ex.Response as HttpWebResponse;
+                using var response = ex.Response as HttpWebResponse;
                 // With no HTTP response (DNS failure, refused connection, timeout), the exit code
                 // falls back to 500, so callers always get an HTTP-style status.
                 return (int)(response == null ? HttpStatusCode.InternalServerError : response.StatusCode);

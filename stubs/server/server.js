@@ -214,7 +214,10 @@ async function feed(req, res, url, [, base, sourceUid, computerUID, key, rest]) 
   rest = decodeURIComponent(rest);
 
   if (req.method === 'PUT' && rest === '') {
-    const body = await readBody(req);
+    let body = await readBody(req);
+    // A multipart form (what NugetUploader sends) carries the .nupkg as its one part.
+    const boundary = ((req.headers['content-type'] || '').match(/boundary="?([^";]+)/) || [])[1];
+    if (boundary) body = body.subarray(body.indexOf('\r\n\r\n') + 4, body.lastIndexOf('\r\n--' + boundary + '--'));
     const nuspec = readNuspec(body);
     if (!nuspec) return send(res, 400, 'Not a .nupkg');
     fs.mkdirSync(path.join(feedsDir, sourceUid), { recursive: true });

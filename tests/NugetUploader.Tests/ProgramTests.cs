@@ -3,6 +3,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -31,14 +33,14 @@ namespace NugetUploader
         }
 
         // A feed that records the first request and answers it with the given status.
-        static async Task<(string Method, byte[] Body)> Answer(HttpListener feed, int status)
+        static async Task<(string Method, string ContentType, byte[] Body)> Answer(HttpListener feed, int status)
         {
             var context = await feed.GetContextAsync();
             var body = new MemoryStream();
             context.Request.InputStream.CopyTo(body);
             context.Response.StatusCode = status;
             context.Response.Close();
-            return (context.Request.HttpMethod, body.ToArray());
+            return (context.Request.HttpMethod, context.Request.ContentType, body.ToArray());
         }
 
         static HttpListener Feed(string url)
@@ -65,7 +67,26 @@ namespace NugetUploader
                 var request = Answer(feed, 201);
                 Assert.Equal(201, Run(package + " " + url));
                 Assert.Equal("PUT", request.Result.Method);
-                Assert.Equal(File.ReadAllBytes(package), request.Result.Body);
+            }
+        }
+
+        // The body is a multipart form whose one file part, under the boundary the content type names, is the package.
+        [Fact]
+        public void PutsTheFileAsTheFilePartOfAMultipartForm()
+        {
+            string url = FreeUrl();
+            using (var feed = Feed(url))
+            {
+                var request = Answer(feed, 201);
+                Assert.Equal(201, Run(package + " " + url));
+                string boundary = Regex.Match(request.Result.ContentType, "^multipart/form-data; boundary=(.+)$").Groups[1].Value;
+                Assert.NotEqual("", boundary);
+                var latin1 = Encoding.GetEncoding("ISO-8859-1");
+                string body = latin1.GetString(request.Result.Body), end = "\r\n--" + boundary + "--\r\n";
+                int start = body.IndexOf("\r\n\r\n") + 4;
+                Assert.StartsWith("--" + boundary + "\r\nContent-Disposition: form-data; name=\"package\"; filename=", body);
+                Assert.EndsWith(end, body);
+                Assert.Equal(latin1.GetString(File.ReadAllBytes(package)), body.Substring(start, body.Length - start - end.Length));
             }
         }
 
