@@ -26,7 +26,7 @@ namespace Components
                 procStartInfo.UseShellExecute = false;
 
                 // Start process
-                var process = System.Diagnostics.Process.Start(procStartInfo);
+                using var process = System.Diagnostics.Process.Start(procStartInfo);
 
                 process.WaitForExit();
 
@@ -65,7 +65,7 @@ namespace Components
                 procStartInfo.UseShellExecute = false;
 
                 // Start process
-                var process = System.Diagnostics.Process.Start(procStartInfo);
+                using var process = System.Diagnostics.Process.Start(procStartInfo);
                 process.WaitForExit();
 
                 // succeeded
@@ -153,8 +153,10 @@ namespace Components
                     exeInfo.successful = true;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                // The exception's message may quote the command line, so only its type is logged.
+                log.WriteToLog("StartProcessWithFeedback: " + application + " " + ex.GetType().Name);
             }
 
             return exeInfo;
