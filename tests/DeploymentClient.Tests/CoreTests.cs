@@ -1,7 +1,9 @@
 using Deployment_Client.Components;
+using Deployment_Client.Helpers;
 using Microsoft.Win32;
 using System;
 using System.IO;
+using System.IO.Compression;
 using Xunit;
 
 namespace DeploymentClient.Tests
@@ -49,6 +51,50 @@ namespace DeploymentClient.Tests
                     if (before != null) key.SetValue("DigitalProductId", before, RegistryValueKind.Binary);
                     else key.DeleteValue("DigitalProductId", false);
                 }
+            }
+        }
+
+        // A domainName file ends with a line break; the proxy file carries a uri and a port; the
+        // connection check is skipped, so https is taken.
+        [Fact]
+        public void SettingsReadTheDomainNameAndProxyFiles()
+        {
+            string folder = Settings.GetProgramFolderPath();
+            string before = File.Exists(folder + "domainName") ? File.ReadAllText(folder + "domainName") : null;
+            File.WriteAllText(folder + "domainName", "deploy.example\r\n");
+            File.WriteAllText(folder + "proxy", "{\"uri\":\"127.0.0.1\",\"port\":3128}");
+            try
+            {
+                Settings settings = new Settings(true);
+
+                Assert.Equal("https://api.deploy.example/", settings.BaseURL);
+                Assert.Equal(new Uri("http://127.0.0.1:3128/"), settings.proxy?.Address);
+            }
+            finally
+            {
+                File.Delete(folder + "proxy");
+                if (before != null) File.WriteAllText(folder + "domainName", before);
+                else File.Delete(folder + "domainName");
+            }
+        }
+
+        // The package in the nugets folder is a valid .nupkg, but not chocolatey 1.4.0's own.
+        [Fact]
+        public void DowngradeChocoInstallsNoPackageWithAWrongHash()
+        {
+            string nugets = Path.Combine(Settings.GetProgramFolderPath(), "nugets");
+            Directory.CreateDirectory(nugets);
+            using (ZipArchive zip = ZipFile.Open(Path.Combine(nugets, "chocolatey.1.4.0.nupkg"), ZipArchiveMode.Create))
+            using (StreamWriter nuspec = new StreamWriter(zip.CreateEntry("chocolatey.nuspec").Open()))
+                nuspec.Write("<package><metadata><id>chocolatey</id><version>1.4.0</version></metadata></package>");
+            try
+            {
+                Assert.False(ChocolateyBootstrapper.DowngradeChoco("http://127.0.0.1:9/"));
+                Assert.False(Directory.Exists(Path.Combine(Environment.GetEnvironmentVariable("programdata"), "chocolatey", "lib", "chocolatey")));
+            }
+            finally
+            {
+                Directory.Delete(nugets, true);
             }
         }
     }

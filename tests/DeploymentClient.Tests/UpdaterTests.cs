@@ -1,4 +1,5 @@
 using Deployment_Client.Components;
+using System.IO;
 using Xunit;
 
 namespace DeploymentClient.Tests
@@ -19,6 +20,28 @@ namespace DeploymentClient.Tests
 
                 Assert.Equal(expected, new Updater(settings).IsUpdateAvailable());
                 Assert.Equal("/dpc//version", asked);
+            }
+        }
+
+        // The update helper downloads, the new service does not (401): nothing is started.
+        [Fact]
+        public void Update_starts_no_helper_when_a_download_fails()
+        {
+            using (SecurityTests.Serve((request, body) => request.RawUrl == "/dpc//updater/download" ? "helper" : null, out string baseUrl))
+            {
+                Settings settings = new Settings(true) { BaseURL = baseUrl };
+                int logged = Log.GetLogText().Length;
+                try
+                {
+                    new Updater(settings).Update();
+
+                    Assert.DoesNotContain("Starting ", Log.GetLogText().Substring(logged));
+                }
+                finally
+                {
+                    File.Delete(Settings.GetProgramFolderPath() + "serviceupdatehelper.exe");
+                    File.Delete(Settings.GetProgramFolderPath() + "update.exe");
+                }
             }
         }
     }

@@ -69,14 +69,16 @@ namespace Deployment_Client.Components
                 scope.Connect();
 
                 ObjectQuery query = new ObjectQuery("SELECT DomainRole FROM Win32_ComputerSystem");
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query);
-
-                foreach (ManagementObject result in searcher.Get())
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query))
+                using (ManagementObjectCollection results = searcher.Get())
                 {
-                    var domainRole = int.Parse(result["DomainRole"].ToString());
-                    if (domainRole >= 4)
-                        isDC = true;
-                    break;
+                    foreach (ManagementObject result in results)
+                    {
+                        var domainRole = int.Parse(result["DomainRole"].ToString());
+                        if (domainRole >= 4)
+                            isDC = true;
+                        break;
+                    }
                 }
             }catch(Exception)
             {
@@ -102,7 +104,7 @@ namespace Deployment_Client.Components
         internal string CurrentProgramVersion { get; set; }
         internal string ComputerUID { get; set; }
         internal string ChocoTempPath { get; set; }
-        internal string HttpProtocol { get; set; }
+        internal string HttpProtocol { get; set; } = "https://";
 
 
         internal static readonly int socketConnectionTries = 0;
@@ -197,7 +199,7 @@ namespace Deployment_Client.Components
                 var folderFile = ProgramFolderPath + "domainName";
                 if (File.Exists(folderFile))
                 {
-                    DomainName = File.ReadAllText(folderFile).Replace(" ", "");
+                    DomainName = File.ReadAllText(folderFile).Trim().Replace(" ", "");
                     return DomainName;
                 }
                 else
@@ -231,7 +233,7 @@ namespace Deployment_Client.Components
                             if (proxyObj.uri != null && proxyObj.port != null)
                             {
                                 Log.Write("Setting proxy settings is done.");
-                                proxy = new WebProxy(proxyObj.uri, proxyObj.port);
+                                proxy = new WebProxy((string)proxyObj.uri, (int)proxyObj.port);
                             }
                         }
                         catch (Exception)
@@ -264,8 +266,9 @@ namespace Deployment_Client.Components
                     return true;
                 }
             }
-            catch
+            catch (Exception e)
             {
+                Log.Write("Could not create computer UID (GUID): " + e.Message);
             }
             return false;
         }

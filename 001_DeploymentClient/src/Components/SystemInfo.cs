@@ -130,12 +130,14 @@ namespace Deployment_Client.Components
 
         internal static string GetProcessorNameInfo()
         {
-            RegistryKey processor_name = Registry.LocalMachine.OpenSubKey(@"Hardware\Description\System\CentralProcessor\0", RegistryKeyPermissionCheck.ReadSubTree);
-            if (processor_name != null)
+            using (RegistryKey processor_name = Registry.LocalMachine.OpenSubKey(@"Hardware\Description\System\CentralProcessor\0", RegistryKeyPermissionCheck.ReadSubTree))
             {
-                if (processor_name.GetValue("ProcessorNameString") != null)
+                if (processor_name != null)
                 {
-                    return processor_name.GetValue("ProcessorNameString").ToString();
+                    if (processor_name.GetValue("ProcessorNameString") != null)
+                    {
+                        return processor_name.GetValue("ProcessorNameString").ToString();
+                    }
                 }
             }
 

@@ -96,10 +96,12 @@ namespace Deployment_Client.Components
                 }
 
                 Log.Write("Downloading updatehelper.exe...");
-                DownloadFile(_remoteUpdateHelperFile, _updateHelperFile);
+                if (!DownloadFile(_remoteUpdateHelperFile, _updateHelperFile))
+                    return;
 
                 Log.Write("Downloading update.exe...");
-                DownloadFile(_remoteFile, _localTempFile);
+                if (!DownloadFile(_remoteFile, _localTempFile))
+                    return;
 
                 Log.Write("Setting variables for helperfile...");
                 var variable1 = "from=\"" + _localTempFile + "\"";

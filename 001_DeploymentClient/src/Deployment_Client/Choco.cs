@@ -1011,6 +1011,7 @@ namespace Deployment_Client
                         userDeployHelper.CheckAndAdd(x);
                     }
                 });
+                _lists.Temp.RemoveAllSync(x => true);
 
                 socketFunc.SendComputerStatus();
             }
@@ -1025,11 +1026,13 @@ namespace Deployment_Client
         {
             _installedLocalApplications = new List<Application>();
 
-            RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-            GetInstalledApps(key.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall", false));
+            using (RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+            using (RegistryKey uninstallKey = key.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall", false))
+                GetInstalledApps(uninstallKey);
 
-            key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
-            GetInstalledApps(key.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall", false));
+            using (RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
+            using (RegistryKey uninstallKey = key.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall", false))
+                GetInstalledApps(uninstallKey);
 
             SyncApps(sendInventoryToServer, isFullSync);
         }
@@ -1489,7 +1492,7 @@ namespace Deployment_Client
 
                     var found = _lists.InstalledRemote.FirstOrDefault(y => Equals(y.Version.PackageHash, packageHash));
 
-                    if (String.IsNullOrEmpty(pkg.Source.Uid))
+                    if (found == null)
                     {
                         Log.Write("Searching for " + package_id + " " + package_version + " in source with strict Id.");
                         found = GetRemoteChocoPackageByIdAndVersion(package_id, package_version, packageHash);
@@ -2045,7 +2048,7 @@ namespace Deployment_Client
                                     // Do not resync windows app
                                     if (remoteApp.name == windowsApp.name)
                                     {
-                                        return;
+                                        continue;
                                     }
 
                                     // Sync applications that are older than 365 days without a sync.
@@ -2387,7 +2390,7 @@ namespace Deployment_Client
                 Log.Write("ExecuteChocoCommand: " + e.ToString());
             }
 
-            return null;
+            return new ExeInfo();
         }
 
         

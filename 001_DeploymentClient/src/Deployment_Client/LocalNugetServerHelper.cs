@@ -133,13 +133,12 @@ namespace Deployment_Client
                     wc.DownloadFile(_remoteNugetServerUrl, tempFile);
 
 
-                    WritePatchLevel(_currentPatchLevel);
-
                     if (File.Exists(tempFile))
                     {
                         KillLocalNugetServer();
                         File.Delete(destinationFile);
                         File.Move(tempFile, destinationFile);
+                        WritePatchLevel(_currentPatchLevel);
                         return true;
                     }
 

@@ -275,7 +275,7 @@ namespace Deployment_Client
 
                                         Log.Write("Waking computers is done.");
                                     }
-                                });
+                                }).ContinueWith(t => Log.Write("WOLRequest: " + t.Exception.InnerException.Message), TaskContinuationOptions.OnlyOnFaulted);
                             }
                         }
                         catch (Exception e)
@@ -449,14 +449,18 @@ namespace Deployment_Client
             Log.Write("EventQue is started.");
             foreach (var eventData in _eventQue.GetConsumingEnumerable())
             {
+                var socketClient = client;
                 try
                 {
-                    if (client != null)
-                        await client.Emit(eventData.Item1, (dynamic)eventData.Item2);
+                    if (socketClient == null)
+                        throw new InvalidOperationException("Client instance is null.");
+                    await socketClient.Emit(eventData.Item1, (dynamic)eventData.Item2);
                 }
                 catch (Exception e)
                 {
                     Log.Write("Could not emit: " + e.Message);
+                    lock (toSendLock)
+                        toSendList.Add(new Models.SocketAction { eventName = eventData.Item1, data = eventData.Item2 });
                 }
             }
             Log.Write("EventQue has ended.");

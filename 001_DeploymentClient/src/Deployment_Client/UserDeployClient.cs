@@ -88,8 +88,7 @@ namespace Deployment_Client
                                     await PipeService.IsServerOnline();
                                 if (_pipeAvailable)
                                 {
-                                    _packageList.ToList().ForEach(x => _choco.AddToWorkingQue(x));
-                                    _packageList.RemoveAllSync(x => true);
+                                    _packageList.ToList().ForEach(x => { _choco.AddToWorkingQue(x); _packageList.RemoveSync(x); });
                                 }
                             }
                         }

@@ -81,11 +81,11 @@ namespace Deployment_Client
         {
             // App is assigned inside this thread, so it stays null until the thread has run;
             // OnPowerEvent and StopThread both use it.
-            MainThread = new Thread(async () =>
+            MainThread = new Thread(() =>
             {
                 this.App = new Choco();
                 Components.Log.Write("Starting program...");
-                await this.App.Start();
+                this.App.Start().Wait();
                 Components.Log.Write("Starting program is done.");
             })
             {

@@ -2,6 +2,7 @@ using static Deployment_Client.Components.StringHelper;
 using Deployment_Client.Helpers;
 using Deployment_Client.Models;
 using System;
+using System.Linq;
 using Newtonsoft.Json.Linq;
 
 namespace Deployment_Client.Fluent
@@ -209,7 +210,7 @@ namespace Deployment_Client.Fluent
                 var param = this.Command.Parameters;
                 if (this.Command.Name == "uninstall" && this.HasParameter("-n"))
                 {
-                    param = param.Replace("-n", "-n --skipautouninstaller");
+                    param = string.Join("|", param.Split('|').Select(p => p == "-n" ? "-n --skipautouninstaller" : p));
                 }
                 if (this.Command.Name == "upgrade" && this.HasParameter("-m"))
                 {

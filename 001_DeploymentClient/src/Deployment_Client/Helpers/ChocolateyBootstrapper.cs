@@ -118,6 +118,12 @@ namespace Deployment_Client.Helpers
                     DownloadPackage(packageUrl);
                 }
 
+                if (!IsChocoFileHashValid(ChocolateyNugetFile, ExpectedSha512))
+                {
+                    Log.Write("Choco package hash is invalid. Not downgrading.");
+                    return false;
+                }
+
                 Process.CmdCommand("taskkill /IM \"choco.exe\" /F");
 
                 var status = Choco.ExecuteChocoCommand($"install chocolatey --yes --version=1.4.0 --allow-downgrade --force --source=\"{ChocolateyNugetDir}\"", (logLine) => { Log.Write(logLine); });
@@ -195,8 +201,8 @@ namespace Deployment_Client.Helpers
             using (var key = Registry.LocalMachine.OpenSubKey(
                 @"SYSTEM\CurrentControlSet\Control\Session Manager\Environment", true))
             {
-                var oldPath = (string)key.GetValue("Path", "");
-                var pathExists = oldPath.Split(';').Any(p => p.Equals(BinPath, StringComparison.OrdinalIgnoreCase));
+                var oldPath = (string)key.GetValue("Path", "", RegistryValueOptions.DoNotExpandEnvironmentNames);
+                var pathExists = Environment.ExpandEnvironmentVariables(oldPath).Split(';').Any(p => p.Equals(BinPath, StringComparison.OrdinalIgnoreCase));
 
                 if (!pathExists)
                 {

@@ -26,7 +26,7 @@ namespace Deployment_Client.Helpers
             try
             {
                 DirectoryInfo di = new DirectoryInfo(dir);
-                if (di != null)
+                if (di.Exists)
                 {
                     di.CreationTimeUtc.ToLocalTime();
                     var date = di.CreationTimeUtc;
