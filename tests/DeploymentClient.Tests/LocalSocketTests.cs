@@ -3,8 +3,15 @@ using Deployment_Client.Components;
 using Deployment_Client.Fluent;
 using Deployment_Client.Helpers;
 using Deployment_Client.Models;
+using System.Collections.Concurrent;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace DeploymentClient.Tests
@@ -50,6 +57,63 @@ namespace DeploymentClient.Tests
             {
                 server.Kill();
             }
+        }
+
+        // Sends the file command with the given key and some content, and waits until the listener has handled it.
+        private static void SendFile(int port, string key)
+        {
+            using (TcpClient client = new TcpClient("127.0.0.1", port))
+            {
+                byte[] bytes = Encoding.UTF8.GetBytes(((int)LocalSocket.Commands.SendFile) + "\n" + key + "\ncontent");
+                client.GetStream().Write(bytes, 0, bytes.Length);
+                client.Client.Shutdown(SocketShutdown.Send);
+                client.GetStream().ReadTimeout = 10000;
+                client.GetStream().Read(new byte[1], 0, 1);
+            }
+        }
+
+        [Fact]
+        public void The_file_command_is_taken_only_with_the_domain_key_of_the_other_commands()
+        {
+            File.WriteAllText(Settings.GetProgramFolderPath() + "domainName", "");
+            Settings settings = new Settings(true) { internalSocketPort = 45447 };
+            Security security = new Security(settings) { DomainKey = "lan" };
+            // Started off the test's context, which would otherwise wait for the listener's loop to end.
+            Task.Run(() => new LocalSocket(null, settings, security).StartListnerTask()).Wait();
+            // The file lands in the current folder.
+            string dir = Path.Combine(Path.GetTempPath(), "lanfile");
+            if (Directory.Exists(dir))
+                Directory.Delete(dir, true);
+            Directory.CreateDirectory(dir);
+            string cwd = System.Environment.CurrentDirectory;
+            System.Environment.CurrentDirectory = dir;
+            try
+            {
+                SendFile(settings.internalSocketPort, security.SaltSecretWithTime("other"));
+                Assert.Empty(Directory.GetFiles(dir));
+                SendFile(settings.internalSocketPort, security.SaltSecretWithTime("lan"));
+                Assert.Single(Directory.GetFiles(dir));
+            }
+            finally
+            {
+                System.Environment.CurrentDirectory = cwd;
+            }
+        }
+
+        [Fact]
+        public void TestClient_drops_the_computer_that_no_longer_answers_and_keeps_the_others()
+        {
+            File.WriteAllText(Settings.GetProgramFolderPath() + "domainName", "");
+            Settings settings = new Settings(true);
+            LocalSocket socket = new LocalSocket(null, settings, new Security(settings)) { InternalIp = "127.0.0.1" };
+            var online = (BlockingCollection<Computer>)typeof(LocalSocket).GetField("_computersOnline", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(socket);
+            // Addresses that nothing in the test run's network namespace answers: the connect times out.
+            online.Add(new Computer { Ip = "192.0.2.1" });
+            online.Add(new Computer { Ip = "192.0.2.2" });
+
+            socket.TestClient(IPAddress.Parse("192.0.2.2"));
+
+            Assert.Equal(new[] { "192.0.2.1" }, online.Select(x => x.Ip));
         }
     }
 }

@@ -220,8 +220,15 @@ namespace Deployment_Client.Components
                 BlockingCollection<Computer> compsOnline = _computersOnline;
                 foreach (Computer computersOnline in compsOnline)
                 {
-                    TcpClient sender = new TcpClient(computersOnline.Ip, _settings.internalSocketPort);
-                    await SendPackageWait(sender, packageWait, LocalSocket.Commands.PackageAvailability);
+                    try
+                    {
+                        TcpClient sender = new TcpClient(computersOnline.Ip, _settings.internalSocketPort);
+                        await SendPackageWait(sender, packageWait, LocalSocket.Commands.PackageAvailability);
+                    }
+                    catch (Exception e)
+                    {
+                        Log.Write("BroadcastPackageWait " + computersOnline.Ip + ": " + e.Message);
+                    }
                 }
             }
             catch
@@ -269,14 +276,15 @@ namespace Deployment_Client.Components
         internal void AddPackageWaitToList(PackageWait packageWait)
         {
             Log.Write("Adding package wait...");
-            PackageWaitingList.Add(packageWait);
+            lock (PackageWaitingList) PackageWaitingList.Add(packageWait);
             Log.Write("Adding package wait is done.");
         }
 
         internal void SetPackageWaitAvalibility(PackageWait packageWait)
         {
             Log.Write("Received package avalibility for " + packageWait.PackageId);
-            PackageWait packWaitInList = PackageWaitingList.Where(x => x.PackageHash == packageWait.PackageHash && x.Ip == packageWait.Ip).FirstOrDefault();
+            PackageWait packWaitInList;
+            lock (PackageWaitingList) packWaitInList = PackageWaitingList.Where(x => x.PackageHash == packageWait.PackageHash && x.Ip == packageWait.Ip).FirstOrDefault();
             if (packWaitInList != null)
             {
                 Log.Write("Found package in waiting list, setting avalibility to " + packageWait.Available + " and abort to " + packageWait.AbortWait);
@@ -299,7 +307,8 @@ namespace Deployment_Client.Components
                 {
                     await Task.Delay(30000);
 
-                    var packageWaitingListFromMem = PackageWaitingList.ToList().Where(x => x.PackageHash == packageWait.PackageHash && x.Ip == packageWait.Ip);
+                    IEnumerable<PackageWait> packageWaitingListFromMem;
+                    lock (PackageWaitingList) packageWaitingListFromMem = PackageWaitingList.ToList().Where(x => x.PackageHash == packageWait.PackageHash && x.Ip == packageWait.Ip);
 
                     if (packageWaitingListFromMem.Where(x => x.AbortWait).Any())
                     {
@@ -332,7 +341,7 @@ namespace Deployment_Client.Components
             }
             catch{}
 
-            PackageWaitingList.RemoveAll(x => x.PackageHash == packageWait.PackageHash);
+            lock (PackageWaitingList) PackageWaitingList.RemoveAll(x => x.PackageHash == packageWait.PackageHash);
             Log.Write("Breaking waiting loop for " + packageWait.PackageId);
             return packageWaitToReturn;
         }
@@ -390,7 +399,7 @@ namespace Deployment_Client.Components
                     // and we don't want to remove comps unessesarily
                     waitTime = 5000;
                 }
-                TcpClient client = new TcpClient();
+                using TcpClient client = new TcpClient();
                 string statusResult = "";
                 if (client.ConnectAsync(address, _settings.internalSocketPort).Wait(waitTime))
                 {
@@ -435,7 +444,12 @@ namespace Deployment_Client.Components
                 Computer removed = new Computer();
                 _computersOnline.Where(x => x.Ip == ip).ToList().ForEach(x =>
                 {
-                    if (!_computersOnline.TryTake(out removed, 3000))
+                    // TryTake takes the oldest entry: the others taken before this one go back in.
+                    for (int i = _computersOnline.Count; i > 0 && _computersOnline.TryTake(out removed, 3000) && removed != x; i--)
+                    {
+                        _computersOnline.Add(removed);
+                    }
+                    if (removed != x)
                     {
                         Log.Write("Could not remove computer " + ip);
                     }
@@ -603,6 +617,8 @@ namespace Deployment_Client.Components
         internal void StopListnerTask()
         {
             abortListner = true;
+            // Ends the pending accept, so the loop sees the flag.
+            Listener?.Stop();
         }
 
         internal async void StartListnerTask()
@@ -684,7 +700,10 @@ namespace Deployment_Client.Components
                     // Receive file
                     if (strCommand == ((int)Commands.SendFile).ToString())
                     {
-                        ReceiveFile(reader, writer, networkStream);
+                        if (await reader.ReadLineAsync() == _security.SaltSecretWithTime(_security.DomainKey))
+                        {
+                            ReceiveFile(reader, writer, networkStream);
+                        }
                         return;
                     }
                     else
@@ -753,10 +772,14 @@ namespace Deployment_Client.Components
                 AssignedPackageWait.Available = avaliableAbort;
                 
                 // We don't want to halt the install process to broadcast wait
+                PackageWait assignedPackageWait = AssignedPackageWait;
                 _ = Task.Run(async () =>
                 {
-                    await BroadcastPackageWait(AssignedPackageWait);
-                    AssignedPackageWait = null;
+                    await BroadcastPackageWait(assignedPackageWait);
+                    if (AssignedPackageWait == assignedPackageWait)
+                    {
+                        AssignedPackageWait = null;
+                    }
                 });
             }
         }
@@ -792,7 +815,7 @@ namespace Deployment_Client.Components
                 ComputerUID = _settings.ComputerUID,
                 FreeDiskSpace = GetFreeDiskSpace(),
                 NetworkSpeed = GetNetworkSpeed(),
-                Version = packageWait.PackageId,
+                Version = packageWait.PackageVersion,
                 Exist = avaliable,
                 CurrentlyDownloading = downloadingClients,
                 ComputerName = Environment.MachineName,

@@ -52,8 +52,14 @@ namespace Deployment_Client.Components
                     Log.Write("Waking: " + macAddress + "...");
                     // Failures come back as false rather than an exception, so the loop carries on
                     // to the next address.
-                    WOL.Send(macAddress);
-                    Log.Write("Waking: " + macAddress + " is done.");
+                    if (WOL.Send(macAddress))
+                    {
+                        Log.Write("Waking: " + macAddress + " is done.");
+                    }
+                    else
+                    {
+                        Log.Write("Waking: " + macAddress + " failed.");
+                    }
                 }
             }
             catch(Exception e)
@@ -67,7 +73,7 @@ namespace Deployment_Client.Components
             try
             {
 
-                WOLUdpClient m_udpClient = new WOLUdpClient();
+                using WOLUdpClient m_udpClient = new WOLUdpClient();
 
                 m_udpClient.Connect(new IPAddress(0xffffffff), 0x2FFF);
 
@@ -111,7 +117,10 @@ namespace Deployment_Client.Components
                     Log.Write("Remote client could not be set to broadcast mode: " + macAddress);
                 }
             }
-            catch { }
+            catch (Exception e)
+            {
+                Log.Write("WOL.Send " + macAddress + ": " + e.Message);
+            }
             
             return false;
 
