@@ -2260,7 +2260,9 @@ namespace Deployment_Client
                         }
                         else if (existChoco == false || extended.ShouldOverride())
                         {
-                            if (!intSocketFunc.PackageWaitingList.Where(x => x.PackageId.ToLower() == extended.Package.Name.ToLower() && x.PackageVersion == version.version).Any())
+                            bool packageWaiting;
+                            lock (intSocketFunc.PackageWaitingList) packageWaiting = intSocketFunc.PackageWaitingList.Where(x => x.PackageId.ToLower() == extended.Package.Name.ToLower() && x.PackageVersion == version.version).Any();
+                            if (!packageWaiting)
                             {
                                 bool result = await PackageHandeling(extended);
 
