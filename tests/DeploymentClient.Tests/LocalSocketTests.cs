@@ -11,7 +11,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
-using System.Threading.Tasks;
+using System.Threading;
 using Xunit;
 
 namespace DeploymentClient.Tests
@@ -78,8 +78,12 @@ namespace DeploymentClient.Tests
             File.WriteAllText(Settings.GetProgramFolderPath() + "domainName", "");
             Settings settings = new Settings(true) { internalSocketPort = 45447 };
             Security security = new Security(settings) { DomainKey = "lan" };
-            // Started off the test's context, which would otherwise wait for the listener's loop to end.
-            Task.Run(() => new LocalSocket(null, settings, security).StartListnerTask()).Wait();
+            // Started without the test's context, which would otherwise wait for the listener's loop to end.
+            LocalSocket socket = new LocalSocket(null, settings, security);
+            SynchronizationContext context = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(null);
+            socket.StartListnerTask();
+            SynchronizationContext.SetSynchronizationContext(context);
             // The file lands in the current folder.
             string dir = Path.Combine(Path.GetTempPath(), "lanfile");
             if (Directory.Exists(dir))
@@ -97,6 +101,7 @@ namespace DeploymentClient.Tests
             finally
             {
                 System.Environment.CurrentDirectory = cwd;
+                socket.StopListnerTask();
             }
         }
 
