@@ -67,18 +67,7 @@ namespace NugetUploader
                 var request = Answer(feed, 201);
                 Assert.Equal(201, Run(package + " " + url));
                 Assert.Equal("PUT", request.Result.Method);
-            }
-        }
-
-        // The body is a multipart form whose one file part, under the boundary the content type names, is the package.
-        [Fact]
-        public void PutsTheFileAsTheFilePartOfAMultipartForm()
-        {
-            string url = FreeUrl();
-            using (var feed = Feed(url))
-            {
-                var request = Answer(feed, 201);
-                Assert.Equal(201, Run(package + " " + url));
+                // The body is a multipart form whose one file part, under the boundary the content type names, is the package.
                 string boundary = Regex.Match(request.Result.ContentType, "^multipart/form-data; boundary=(.+)$").Groups[1].Value;
                 Assert.NotEqual("", boundary);
                 var latin1 = Encoding.GetEncoding("ISO-8859-1");
