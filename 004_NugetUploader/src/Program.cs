@@ -48,22 +48,30 @@ namespace NugetUploader
                 request.KeepAlive = false;
 
                 Console.WriteLine("Uploading file...");
-                using (Stream stream = request.GetRequestStream())
+                try
                 {
-                    // The file is the form's one part, between its headers and the closing boundary.
-                    byte[] header = Encoding.UTF8.GetBytes("--" + boundary + "\r\nContent-Disposition: form-data; name=\"package\"; filename=\"" + file.Name + "\"\r\nContent-Type: application/octet-stream\r\n\r\n");
-                    stream.Write(header, 0, header.Length);
-                    using (var sFile = new FileStream(file.FullName, FileMode.Open, FileAccess.Read))
+                    using (Stream stream = request.GetRequestStream())
                     {
-                        var buffer = new byte[1024 * 80];
-                        int read = 0;
-                        while ((read = sFile.Read(buffer, 0, buffer.Length)) != 0)
+                        // The file is the form's one part, between its headers and the closing boundary.
+                        byte[] header = Encoding.UTF8.GetBytes("--" + boundary + "\r\nContent-Disposition: form-data; name=\"package\"; filename=\"" + file.Name + "\"\r\nContent-Type: application/octet-stream\r\n\r\n");
+                        stream.Write(header, 0, header.Length);
+                        using (var sFile = new FileStream(file.FullName, FileMode.Open, FileAccess.Read))
                         {
-                            stream.Write(buffer, 0, read);
+                            var buffer = new byte[1024 * 80];
+                            int read = 0;
+                            while ((read = sFile.Read(buffer, 0, buffer.Length)) != 0)
+                            {
+                                stream.Write(buffer, 0, read);
+                            }
                         }
+                        byte[] trailer = Encoding.UTF8.GetBytes("\r\n--" + boundary + "--\r\n");
+                        stream.Write(trailer, 0, trailer.Length);
                     }
-                    byte[] trailer = Encoding.UTF8.GetBytes("\r\n--" + boundary + "--\r\n");
-                    stream.Write(trailer, 0, trailer.Length);
+                }
+                catch (IOException)
+                {
+                    // A server that refuses the upload (a wrong key) may answer and close before the
+                    // body is written; its answer is still read below.
                 }
                 using HttpWebResponse response = (HttpWebResponse)request.GetResponse();
                 if (response.StatusCode == HttpStatusCode.Created)

@@ -32,12 +32,14 @@ namespace NugetUploader
             return "http://127.0.0.1:" + port + "/feed/";
         }
 
-        // A feed that records the first request and answers it with the given status.
-        static async Task<(string Method, string ContentType, byte[] Body)> Answer(HttpListener feed, int status)
+        // A feed that records the first request and answers it with the given status; without
+        // readBody it answers before the body has come, as a server that refuses the key may.
+        static async Task<(string Method, string ContentType, byte[] Body)> Answer(HttpListener feed, int status, bool readBody = true)
         {
             var context = await feed.GetContextAsync();
             var body = new MemoryStream();
-            context.Request.InputStream.CopyTo(body);
+            if (readBody)
+                context.Request.InputStream.CopyTo(body);
             context.Response.StatusCode = status;
             context.Response.Close();
             return (context.Request.HttpMethod, context.Request.ContentType, body.ToArray());
@@ -94,14 +96,15 @@ namespace NugetUploader
         }
 
         [Theory]
-        [InlineData(202)]
-        [InlineData(403)]
-        public void AnyOtherStatusIsReturned(int status)
+        [InlineData(202, true)]
+        [InlineData(403, true)]
+        [InlineData(401, false)]
+        public void AnyOtherStatusIsReturned(int status, bool readBody)
         {
             string url = FreeUrl();
             using (var feed = Feed(url))
             {
-                Answer(feed, status);
+                Answer(feed, status, readBody);
                 Assert.Equal(status, Program.UploadFile(new FileInfo(package), url));
             }
         }
