@@ -717,10 +717,10 @@ namespace Deployment_Client
                     List<string> assigneduids = data.computerUIDs.ToObject<List<string>>();
                     if (assigneduids.Any(x => x == computerUID))
                     {
-                        bool cond = false;
+                        bool isGroupPackageChange = false;
                         if (data.groupPackages != null)
                         {
-                            cond = true;
+                            isGroupPackageChange = true;
                         }
 
                         Log.Write("ComputerUID is matching");
@@ -785,13 +785,13 @@ namespace Deployment_Client
                             }
                         }
 
-                        if (!_settings.firstGroupPackageChangeDone && cond)
+                        if (!_settings.firstGroupPackageChangeDone && isGroupPackageChange)
                         {
                             Log.Write("Setting firstGroupPackageChangeDone to true");
                             _settings.firstGroupPackageChangeDone = true;
                         }
 
-                        if (!_settings.firstPackageChangeDone && !cond)
+                        if (!_settings.firstPackageChangeDone && !isGroupPackageChange)
                         {
                             Log.Write("Setting firstPackageChangeDone to true");
                             _settings.firstPackageChangeDone = true;
@@ -1469,16 +1469,16 @@ namespace Deployment_Client
 
             if (!_settings.abortInventory && !syncTempList)
             {
-                IEnumerable<ServerPackageExtended> difference = installedChocoPackagesBefore
+                IEnumerable<ServerPackageExtended> unsyncedUninstalled = installedChocoPackagesBefore
                     .Where(x => _lists.InstalledLocal.Exists(x) == false); // UNINSTALLED
-                IEnumerable<ServerPackageExtended> difference2 = _lists.InstalledLocal.Where(x => installedChocoPackagesBefore.Exists(x) == false); // INSTALLED
+                IEnumerable<ServerPackageExtended> unsyncedInstalled = _lists.InstalledLocal.Where(x => installedChocoPackagesBefore.Exists(x) == false); // INSTALLED
 
-                if (difference.Any())
-                    Log.Write("Found " + difference.Count().ToString() + " unsynced uninstalled choco package(s).");
-                if (difference2.Any())
-                    Log.Write("Found " + difference2.Count().ToString() + " unsynced installed choco package(s).");
+                if (unsyncedUninstalled.Any())
+                    Log.Write("Found " + unsyncedUninstalled.Count().ToString() + " unsynced uninstalled choco package(s).");
+                if (unsyncedInstalled.Any())
+                    Log.Write("Found " + unsyncedInstalled.Count().ToString() + " unsynced installed choco package(s).");
 
-                difference.ToList().ForEach((pkg) =>
+                unsyncedUninstalled.ToList().ForEach((pkg) =>
                 {
                     string package_id = pkg.Package.Name;
                     string package_version = pkg.Version.version;
@@ -1511,7 +1511,7 @@ namespace Deployment_Client
                     }
                 });
 
-                difference2.ToList().ForEach((pkg) =>
+                unsyncedInstalled.ToList().ForEach((pkg) =>
                 {
                     string package_id = pkg.Package.Name;
                     string package_version = pkg.Version.version;
@@ -1939,7 +1939,7 @@ namespace Deployment_Client
                                 string version = Components.StringHelper.GetVersionFromString(displayVersion.ToString(), 4);
 
                                 string nameClear = name;
-                                string reservedUnknown = "";
+                                string installTime = "";
 
 
                                 nameClear = nameClear.Replace(version, "");
@@ -1950,7 +1950,7 @@ namespace Deployment_Client
 
                                 if (installDate != null && DateTime.TryParseExact(installDate.ToString(), "yyyyMMdd", null, System.Globalization.DateTimeStyles.None, out DateTime date))
                                 {
-                                    reservedUnknown = date.ToUniversalTime().ToString("o");
+                                    installTime = date.ToUniversalTime().ToString("o");
                                 }
 
                                 Application inventoryApp = new Application
@@ -1958,7 +1958,7 @@ namespace Deployment_Client
                                     installed = true,
                                     name = nameClear,
                                     version = version,
-                                    timeChanged = reservedUnknown,
+                                    timeChanged = installTime,
                                     key = ""
                                 };
 
