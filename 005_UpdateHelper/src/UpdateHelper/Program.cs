@@ -5,8 +5,7 @@ namespace UpdateHelper
         static void Main(string[] args)
         {
             // Every path through Start ends in Environment.Exit, so Main never returns on its own.
-            UH c = new UH();
-            c.Start();
+            new UH().Start();
         }
     }
 }
