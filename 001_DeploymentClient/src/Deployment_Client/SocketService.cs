@@ -182,8 +182,7 @@ namespace Deployment_Client
                         Log.Write("Socket: Disconnected:");
 
                         if (args.Status != null)
-                            if (args.Status != null)
-                                Log.Write(string.Format("Status: {0}", args.Status.Value));
+                            Log.Write(string.Format("Status: {0}", args.Status.Value));
 
                         Log.Write("Reason: " + args.Reason);
 

@@ -124,10 +124,8 @@ namespace Deployment_Client.Fluent
         /// </summary>
         internal bool IsLatestVersion(IServerPackage item, bool acceptSameVersion = true)
         {
-            var strVersion = "";
-            var strName = "";
-            strVersion = item.Version.version;
-            strName = item.Package.Name.ToLower();
+            var strVersion = item.Version.version;
+            var strName = item.Package.Name.ToLower();
             if (acceptSameVersion)
             {
                 return !this

@@ -305,11 +305,10 @@ namespace Deployment_Client.Fluent
                     }
                 }
             };
-            var jObj = JObject.FromObject(localItem, new Newtonsoft.Json.JsonSerializer
+            return JObject.FromObject(localItem, new Newtonsoft.Json.JsonSerializer
             {
                 ContractResolver = new Newtonsoft.Json.Serialization.CamelCasePropertyNamesContractResolver()
             });
-            return jObj;
         }
 
         /// <summary>

@@ -17,7 +17,7 @@ namespace Deployment_Client.Helpers
         private static readonly string InstallRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "chocolatey");
         private static readonly string InstallDir = Path.Combine(Path.GetTempPath(), "chocolatey_extract");
         private static readonly string ChocolateyNugetDir = Path.Combine(Settings.GetProgramFolderPath(), "nugets");
-        private static readonly string ChocolateyNugetFile = Path.Combine(ChocolateyNugetDir, "chocolatey.1.4.0.nupkg");
+        private static readonly string ChocolateyNugetFile = Path.Combine(ChocolateyNugetDir, FileName);
         private static readonly string BinPath = Path.Combine(InstallRoot, "bin");
 
         [DllImport("user32.dll", SetLastError = true, CharSet = CharSet.Auto)]
@@ -35,11 +35,11 @@ namespace Deployment_Client.Helpers
             {
                 EnableTls12();
 
-                var inMemPackage = Path.Combine(Settings.GetProgramFolderPath(), FileName);
-                if (File.Exists(inMemPackage))
+                var programFolderPackage = Path.Combine(Settings.GetProgramFolderPath(), FileName);
+                if (File.Exists(programFolderPackage))
                 {
                     PrepareInstallDirectory();
-                    File.Move(inMemPackage, ChocolateyNugetFile);
+                    File.Move(programFolderPackage, ChocolateyNugetFile);
                 }   
                 
                 if (!File.Exists(ChocolateyNugetFile))
@@ -220,7 +220,6 @@ namespace Deployment_Client.Helpers
 
         private static void BroadcastEnvironmentChange()
         {
-            IntPtr _;
             SendMessageTimeout(
                 new IntPtr(0xffff), 0x1A, IntPtr.Zero, "Environment",
                 SendMessageTimeoutFlags.SMTO_ABORTIFHUNG,

@@ -29,8 +29,7 @@ namespace Deployment_Client.Helpers
                 if (di.Exists)
                 {
                     di.CreationTimeUtc.ToLocalTime();
-                    var date = di.CreationTimeUtc;
-                    return date.ToString("o");
+                    return di.CreationTimeUtc.ToString("o");
                 }
             }
             catch (System.Exception e)
@@ -62,7 +61,7 @@ namespace Deployment_Client.Helpers
             {
                 DirectoryInfo di = new DirectoryInfo(path);
 
-                int i = 0;
+                int failedDeletes = 0;
                 foreach (FileInfo file in di.GetFiles())
                     try
                     {
@@ -70,11 +69,11 @@ namespace Deployment_Client.Helpers
                     }
                     catch (System.Exception e)
                     {
-                        i++;
+                        failedDeletes++;
                         Log.Write("Could not clear folder: " + e.Message);
                     }
 
-                if (i == 0)
+                if (failedDeletes == 0)
                     foreach (DirectoryInfo dir in di.GetDirectories())
                         try
                         {

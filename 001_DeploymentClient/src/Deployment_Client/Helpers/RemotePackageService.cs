@@ -48,7 +48,7 @@ namespace Deployment_Client.Helpers
             }
             catch (Exception ex)
             {
-                Components.Log.Write(new[] { "IsAutoUpdateSchedule: " + ex?.ToString() });
+                Components.Log.Write("IsAutoUpdateSchedule: " + ex?.ToString());
                 return false;
             }
         }
@@ -175,7 +175,7 @@ namespace Deployment_Client.Helpers
             }
             catch
             {
-                Components.Log.Write(new[] { "IsScheduleValid failed: " + item.Package.Name + " " + item.Version.version });
+                Components.Log.Write("IsScheduleValid failed: " + item.Package.Name + " " + item.Version.version);
                 return false;
             }
         }
@@ -217,14 +217,14 @@ namespace Deployment_Client.Helpers
         internal static string GetPackageDir(string name, string version)
         {
             string dir = Path.Combine(Components.Settings.chocoLibDir, name) + "." + version;
-            string dir2 = Path.Combine(Components.Settings.chocoLibDir, name) ?? "";
+            string unversionedDir = Path.Combine(Components.Settings.chocoLibDir, name) ?? "";
             if (System.IO.Directory.Exists(dir))
             {
                 return dir;
             }
-            else if (System.IO.Directory.Exists(dir2))
+            else if (System.IO.Directory.Exists(unversionedDir))
             {
-                return dir2;
+                return unversionedDir;
             }
             return null;
         }
@@ -272,8 +272,8 @@ namespace Deployment_Client.Helpers
         /// </summary>
         internal static T CloneObject<T>(T item)
         {
-            var newObj = new JsonSerializerSettings() { ObjectCreationHandling = ObjectCreationHandling.Replace };
-            return JsonConvert.DeserializeObject<T>(JsonConvert.SerializeObject(item), newObj);
+            var serializerSettings = new JsonSerializerSettings() { ObjectCreationHandling = ObjectCreationHandling.Replace };
+            return JsonConvert.DeserializeObject<T>(JsonConvert.SerializeObject(item), serializerSettings);
         }
 
         /// <summary>
@@ -296,12 +296,12 @@ namespace Deployment_Client.Helpers
                 }
                 else
                 {
-                    Components.Log.Write(new[] { "Could not get file hash, file does not exist: " + filePath });
+                    Components.Log.Write("Could not get file hash, file does not exist: " + filePath);
                 }
             }
             catch (Exception ex)
             {
-                Components.Log.Write(new[] { "GetFileHash: " + ex.Message });
+                Components.Log.Write("GetFileHash: " + ex.Message);
             }
             return "";
         }

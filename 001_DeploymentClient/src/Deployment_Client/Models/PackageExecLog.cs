@@ -26,11 +26,10 @@ namespace Deployment_Client.Models
 
         public static JToken GetJObject(PackageExecLog item)
         {
-            var jObject = JToken.FromObject(item, new JsonSerializer()
+            return JToken.FromObject(item, new JsonSerializer()
             {
                 ContractResolver = new CamelCasePropertyNamesContractResolver()
             });
-            return jObject;
         }
     }
 }
