@@ -217,17 +217,16 @@ namespace Deployment_Client.Components
             try
             {
                 packageWait.Ip = InternalIp;
-                BlockingCollection<Computer> compsOnline = _computersOnline;
-                foreach (Computer computersOnline in compsOnline)
+                foreach (Computer computer in _computersOnline)
                 {
                     try
                     {
-                        TcpClient sender = new TcpClient(computersOnline.Ip, _settings.internalSocketPort);
+                        TcpClient sender = new TcpClient(computer.Ip, _settings.internalSocketPort);
                         await SendPackageWait(sender, packageWait, LocalSocket.Commands.PackageAvailability);
                     }
                     catch (Exception e)
                     {
-                        Log.Write("BroadcastPackageWait " + computersOnline.Ip + ": " + e.Message);
+                        Log.Write("BroadcastPackageWait " + computer.Ip + ": " + e.Message);
                     }
                 }
             }
@@ -526,8 +525,7 @@ namespace Deployment_Client.Components
                             {
                                 writer.AutoFlush = true;
                                 string packageWaitStr = JsonConvert.SerializeObject(packageWait);
-                                string command = ((int)Commands.PackageInfo).ToString();
-                                writer.WriteLine(command);
+                                writer.WriteLine(((int)Commands.PackageInfo).ToString());
                                 writer.WriteLine(_security.EncryptString(packageWaitStr.Replace(Environment.NewLine, "")));
                                 string result = reader.ReadLine();
                                 tcpClient?.Close();
@@ -537,8 +535,7 @@ namespace Deployment_Client.Components
                                     result = _security.DecryptString(result);
                                     if (!string.IsNullOrEmpty(result))
                                     {
-                                        PackageInfo packageInfo = JsonConvert.DeserializeObject<PackageInfo>(result);
-                                        return packageInfo;
+                                        return JsonConvert.DeserializeObject<PackageInfo>(result);
                                     }
                                 }
                             }
@@ -577,8 +574,7 @@ namespace Deployment_Client.Components
                             {
                                 writer.AutoFlush = true;
                                 string packageWaitStr = JsonConvert.SerializeObject(packageWait);
-                                string command = ((int)Commands.PackageWait).ToString();
-                                writer.WriteLine(command);
+                                writer.WriteLine(((int)Commands.PackageWait).ToString());
                                 writer.WriteLine(_security.EncryptString(packageWaitStr.Replace(Environment.NewLine, "")));
                                 string resultStr = _security.DecryptString(reader.ReadLine());
                                 

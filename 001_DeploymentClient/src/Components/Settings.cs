@@ -280,8 +280,7 @@ namespace Deployment_Client.Components
                 using (var md5 = MD5.Create())
                 {
                     byte[] hash = md5.ComputeHash(Encoding.Default.GetBytes(input));
-                    Guid result = new Guid(hash);
-                    return result;
+                    return new Guid(hash);
                 }
             }
             catch (Exception e)
@@ -329,8 +328,7 @@ namespace Deployment_Client.Components
         {
             try
             {
-                var ourVersion = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).ProductVersion;
-                return ourVersion;
+                return FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).ProductVersion;
             }
             catch (Exception e)
             {

@@ -19,8 +19,7 @@ namespace Deployment_Client.Components
         {
             try
             {
-				var osname = new Microsoft.VisualBasic.Devices.ComputerInfo().OSFullName;
-				return osname;
+                return new Microsoft.VisualBasic.Devices.ComputerInfo().OSFullName;
             }
             catch
             {
@@ -148,7 +147,7 @@ namespace Deployment_Client.Components
         {
             if (driveLetter == "")
             {
-                driveLetter = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.System)); ;
+                driveLetter = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.System));
             }
             foreach (var drive in System.IO.DriveInfo.GetDrives())
             {
@@ -156,7 +155,7 @@ namespace Deployment_Client.Components
                 {
                     double availableSpace = drive.TotalFreeSpace / (1024d * 1024 * 1024);
                     return Math.Round(availableSpace, 2);
-                };
+                }
             }
             return 0;
         }

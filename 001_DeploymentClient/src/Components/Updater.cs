@@ -69,8 +69,7 @@ namespace Deployment_Client.Components
         {
             try
             {
-                FileInfo fileInfo = new FileInfo(Assembly.GetExecutingAssembly().Location);
-                return fileInfo.Name;
+                return new FileInfo(Assembly.GetExecutingAssembly().Location).Name;
             }
             catch (Exception ex)
             {
@@ -104,15 +103,15 @@ namespace Deployment_Client.Components
                     return;
 
                 Log.Write("Setting variables for helperfile...");
-                var variable1 = "from=\"" + _localTempFile + "\"";
-                Log.Write(variable1);
-                var variable2 = "to=\"" + _localFile + "\"";
-                Log.Write(variable2);
-                var variable3 = "restart=true";
-                Log.Write(variable3);
-                var variable4 = "";
-                Log.Write("Starting " + _updateHelperFile + "... " + variable4);
-                System.Diagnostics.Process.Start(_updateHelperFile, variable1 + " " + variable2 + " " + variable4 + " " + variable3);
+                var fromArg = "from=\"" + _localTempFile + "\"";
+                Log.Write(fromArg);
+                var toArg = "to=\"" + _localFile + "\"";
+                Log.Write(toArg);
+                var restartArg = "restart=true";
+                Log.Write(restartArg);
+                var extraArgs = "";
+                Log.Write("Starting " + _updateHelperFile + "... " + extraArgs);
+                System.Diagnostics.Process.Start(_updateHelperFile, fromArg + " " + toArg + " " + extraArgs + " " + restartArg);
             }
             catch (Exception ex)
             {
@@ -131,10 +130,10 @@ namespace Deployment_Client.Components
                 }
 
                 Log.Write("Setting variables for helperfile...");
-                var variable1 = "service=" + Path.GetFileNameWithoutExtension(_localFile).ToLower();
-                var variable4 = "onlyrestart=true";
-                Log.Write("Starting: " + _updateHelperFile + " " + variable4 + " " + variable1);
-                System.Diagnostics.Process.Start(_updateHelperFile, variable4 + " " + variable1);
+                var serviceArg = "service=" + Path.GetFileNameWithoutExtension(_localFile).ToLower();
+                var onlyRestartArg = "onlyrestart=true";
+                Log.Write("Starting: " + _updateHelperFile + " " + onlyRestartArg + " " + serviceArg);
+                System.Diagnostics.Process.Start(_updateHelperFile, onlyRestartArg + " " + serviceArg);
             }
             catch (Exception ex)
             {
